@@ -309,39 +309,22 @@ private void OnError(object sender, ErrorEventArgs e)
 
 private void OnExit(object sender, EventArgs e)
 {
+	// Only the exited worker is touched: .NET raises Exited holding that process's lock, so
+	// touching the other workers here could deadlock with their own handlers.
+	var process = (Process)sender;
 	// Though C# serializes delegate calls, it doesn't guarantee
 	// all of them run before Run() checks the containing loop.
 	lock(processes) {
-		// This is necessary because delegates are queued even
-		// after the underlying process exists.
-		var live = new List<Process>();
-		foreach(var process in processes) {
-			// Exited can still get called after the end of the Run()
-			// loop, and there may be an intervening call to OnExit() for
-			// some other process.
-			try {
-				if(process.HasExited) {
-					Log("Process has exited: \"" + process.StartInfo.FileName + "\" " +
-					    process.StartInfo.Arguments, EventLogEntryType.Information);
-					process.Close();
-
-					// One set per exited worker wakes either the start loop or the shutdown wait
-					// in Run().
-					processAvailable.Set();
-				} else {
-					live.Add(process);
-				}
-			} catch(InvalidOperationException) {
-				// Suppress SystemDiagnosticsProcess requires an associated process for HasExited.
-				// This happens if a process has already been destructed by
-				// a previous call to OnExit().
-			} catch(System.ComponentModel.Win32Exception) {
-				// API call will fail if another process is destructing this process.
-			}
-		}
-		// Keeping only live workers makes processes.Count the number still running, which the
+		Log("Process has exited: \"" + process.StartInfo.FileName + "\" " +
+		    process.StartInfo.Arguments, EventLogEntryType.Information);
+		// Removing the exited worker keeps processes.Count the number still running, which the
 		// capacity check and shutdown wait rely on.
-		processes = live;
+		processes.Remove(process);
+		process.Close();
+
+		// One set per exited worker wakes either the start loop or the shutdown wait
+		// in Run().
+		processAvailable.Set();
 	}
 }
 
