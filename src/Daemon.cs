@@ -26,6 +26,7 @@ public class Daemon : IDisposable
 	private string suffix; // Suffix
 	private string pendingSuffix = "pending";
 
+	private bool queueDeleted; // Set by Stop(true): the item in hand is dropped too
 	private bool checking;
 	private object checkingLock = new object();
 
@@ -123,6 +124,9 @@ public void Run()
 			// processAvailable is auto-reset, so each Set() lets exactly one worker start. Several
 			// sets before a wait count as one.
 			processAvailable.WaitOne();
+			if(queueDeleted) {
+				break;
+			}
 
 			string pending = "";
 			try {
@@ -264,6 +268,7 @@ public void Stop(bool deleteQueue)
 	}
 
 	watcher.EnableRaisingEvents = false;
+	queueDeleted |= deleteQueue;
 	queue.Stop(deleteQueue);
 }
 
