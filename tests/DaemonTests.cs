@@ -64,6 +64,16 @@ public Task Run(Daemon daemon)
 	return Task.Factory.StartNew(daemon.Run, TaskCreationOptions.LongRunning);
 }
 
+	/// <summary>
+	/// Stop() the daemon and wait for its Run() to return
+	/// </summary>
+
+public static void Stop(Daemon daemon, Task run)
+{
+	daemon.Stop();
+	Assert.True(run.Wait(30000));
+}
+
 public static void WaitFor(Func<bool> done)
 {
 	var watch = Stopwatch.StartNew();
@@ -112,8 +122,7 @@ public void EachItemWithTheSuffixReachesTheWorkerOnce()
 	File.Move(folder.Touch("e.tmp"), Path.Combine(folder.In, "e.jpg"));
 	var other = folder.Touch("f.txt");
 	Folder.WaitFor(() => folder.Calls().Length == 5);
-	daemon.Stop();
-	Assert.True(run.Wait(30000));
+	Folder.Stop(daemon, run);
 
 	Assert.Equal(new[] { "apending", "b cpending", "beforepending", "dpending", "epending" }
 		.Select(folder.Call), folder.Calls().Order());
@@ -150,8 +159,7 @@ public void WorkerThatCannotStartIsLoggedAtWarningLevel()
 	using var daemon = new Daemon(folder.In, ".jpg", Path.Combine(folder.Root, "missing"), 1, folder.Log, 2);
 	var run = folder.Run(daemon);
 	Folder.WaitFor(() => folder.Text().Contains("Exception starting"));
-	daemon.Stop();
-	Assert.True(run.Wait(30000));
+	Folder.Stop(daemon, run);
 
 	Assert.True(File.Exists(Path.Combine(folder.In, "apending")));
 	Assert.DoesNotContain("Information", folder.Text());
@@ -171,8 +179,7 @@ public void ItemWhosePendingNameIsTakenIsProcessedByALaterPoll()
 
 	File.Delete(taken);
 	Folder.WaitFor(() => folder.Calls().Length == 1);
-	daemon.Stop();
-	Assert.True(run.Wait(30000));
+	Folder.Stop(daemon, run);
 	Assert.Equal(new[] { folder.Call("apending") }, folder.Calls());
 }
 
@@ -186,8 +193,7 @@ public void SuffixPendingGetsPendingNamesWithUnderscore()
 	Folder.WaitFor(() => folder.Calls().Length == 1);
 	folder.Touch("bpending");
 	Folder.WaitFor(() => folder.Calls().Length == 2);
-	daemon.Stop();
-	Assert.True(run.Wait(30000));
+	Folder.Stop(daemon, run);
 	Assert.Equal(new[] { folder.Call("apending_"), folder.Call("bpending_") }, folder.Calls());
 }
 
@@ -201,8 +207,7 @@ public void WorkersRunInParallelButNeverMoreThanParallel()
 	using var daemon = new Daemon(folder.In, ".jpg", "/bin/true", 4, folder.Log, 4);
 	var run = folder.Run(daemon);
 	Folder.WaitFor(() => Directory.GetFiles(folder.In, "*pending").Length == 300);
-	daemon.Stop();
-	Assert.True(run.Wait(30000));
+	Folder.Stop(daemon, run);
 
 	int running = 0, most = 0;
 	foreach(var line in folder.Text().Split('\n')) {
