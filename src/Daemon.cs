@@ -243,6 +243,9 @@ public void CheckDirectory()
 			queue.Enqueue(directory);
 		}
 	} catch(InvalidOperationException) {
+	} catch(Exception e) {
+		// The directory may be gone or unreadable for a while: a later check tries again.
+		Log("Exception checking \"" + dir + "\": " + e.Message, EventLogEntryType.Warning);
 	}
 
 	lock(checkingLock) {

@@ -179,8 +179,15 @@ public void ItemWhosePendingNameIsTakenIsProcessedByALaterPoll()
 
 	File.Delete(taken);
 	Folder.WaitFor(() => folder.Calls().Length == 1);
+
+	// A directory that is gone for a while is checked again once it is back.
+	Directory.Delete(folder.In, true);
+	Folder.WaitFor(() => folder.Text().Contains("Exception checking"));
+	Directory.CreateDirectory(folder.In);
+	folder.Touch("b.jpg");
+	Folder.WaitFor(() => folder.Calls().Length == 2);
 	Folder.Stop(daemon, run);
-	Assert.Equal(new[] { folder.Call("apending") }, folder.Calls());
+	Assert.Equal(new[] { folder.Call("apending"), folder.Call("bpending") }, folder.Calls());
 }
 
 [Fact]
