@@ -273,6 +273,10 @@ public void Stop(bool deleteQueue)
 	watcher.EnableRaisingEvents = false;
 	queueDeleted |= deleteQueue;
 	queue.Stop(deleteQueue);
+	if(deleteQueue) {
+		// Wakes Run() if it waits for a free worker slot, so it drops the item in hand now.
+		processAvailable.Set();
+	}
 }
 
 
