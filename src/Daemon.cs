@@ -455,11 +455,9 @@ public string Dequeue()
 
 public bool Empty()
 {
-	bool empty;
 	lock(queue) {
-		empty = queue.Count == 0;
+		return queue.Count == 0;
 	}
-	return empty;
 }
 
 	/// <summary>
